@@ -355,7 +355,7 @@ public class ConveyorService
         //The default motor settings for speed and accel/decel
         motorController.SetMotorSpeed(MotorSpeed);
         motorController.SetMotorAccel(MotorAccel);
-        motorController.SetMotorAccel(MotorDecel);
+        motorController.SetMotorDecel(MotorDecel);
 
         // The motor is enabled only when it is off. The 200 ms pause gives it time before the move
         // command.
