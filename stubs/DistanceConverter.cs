@@ -12,7 +12,7 @@ public class DistanceConverter
         _stepsPerMillimeter = stepsPerMillimeter;
     }
 
-    public long ToSteps(double millimeters) => (long)Math.Round(millimeters * _stepsPerMillimeter);
+    internal long ToSteps(double millimeters) => (long)Math.Round(millimeters * _stepsPerMillimeter);
 
-    public double ToMillimeters(long steps) => steps / _stepsPerMillimeter;
+    internal double ToMillimeters(long steps) => steps / _stepsPerMillimeter;
 }

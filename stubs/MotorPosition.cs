@@ -15,7 +15,7 @@ public class MotorPosition
     /// <summary>
     /// The position in motor steps, Clockwise positive.
     /// </summary>
-    public long Steps { get; set; }
+    internal long Steps { get; set; }
 
     public MotorDirection Direction => Steps < 0 ? MotorDirection.AntiClockwise : MotorDirection.Clockwise;
 

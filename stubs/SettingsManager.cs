@@ -10,7 +10,7 @@ namespace IDEA.Settings.Manager;
 
 public class SettingsManager
 {
-    public const string SettingsFileName = "Settings.xml";
+    private const string SettingsFileName = "Settings.xml";
 
     public static SettingsManager Instance { get; } = new();
 

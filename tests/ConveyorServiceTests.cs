@@ -66,7 +66,7 @@ public class ConveyorServiceTests : IDisposable
         var target = ModelTarget(value);
 
         Assert.False(await service.AdjustConveyorLengthAsync(target));
-        Assert.Equal(0, service.GetConveyorPosition().Steps);
+        Assert.Equal(0, service.GetConveyorPosition().GetSignedMillimeters());
         var error = Assert.Throws<InvalidOperationException>(() =>
             ConveyorService.GetConveyorLengthForModel(target.TEDataProvider!));
         Assert.Equal(message, error.Message);
@@ -79,7 +79,7 @@ public class ConveyorServiceTests : IDisposable
 
         Assert.False(await service.VerifyConveyorLengthAsync(
             new ConveyorTargetLengthProvider { DistanceInMillimeters = 130 }));
-        Assert.Equal(0, service.GetConveyorPosition().Steps);
+        Assert.Equal(0, service.GetConveyorPosition().GetSignedMillimeters());
         Assert.False(_controller.IsMotorEnabled());
     }
 
@@ -111,7 +111,7 @@ public class ConveyorServiceTests : IDisposable
             new ConveyorTargetLengthProvider { DistanceInMillimeters = 130 }));
 
         _controller.IsConnected = true;
-        Assert.Equal(0, service.GetConveyorPosition().Steps);
+        Assert.Equal(0, service.GetConveyorPosition().GetSignedMillimeters());
         Assert.False(_controller.IsMotorEnabled());
     }
 
