@@ -1,7 +1,6 @@
 // Replacement for the host program's IDEA.Settings.Manager.SettingsManager: reads Settings.xml beside the program.
 using System;
 using System.ComponentModel;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
