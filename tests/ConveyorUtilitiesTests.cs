@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using AppliedMotionManager.Conveyor.Utilities;
 using AppliedMotionManager.Models;
 using Xunit;
@@ -15,6 +16,24 @@ public class ConveyorUtilitiesTests
     {
         Assert.Equal((distance, direction), ConveyorUtilities.GetHomeOpenLength(openLength));
         Assert.Equal(openLength, ConveyorUtilities.GetUserOpenLength(direction, distance));
+    }
+
+    [Fact]
+    public void ChangedSettings_TakeEffectOnTheNextConversion()
+    {
+        var path = Path.Combine(AppContext.BaseDirectory, "Settings.xml");
+        var original = File.ReadAllText(path);
+        Assert.Equal((30, MotorDirection.Clockwise), ConveyorUtilities.GetHomeOpenLength(130));
+
+        try
+        {
+            File.WriteAllText(path, original.Replace(">100<", ">120<").Replace(">Clockwise<", ">AntiClockwise<"));
+            Assert.Equal((10, MotorDirection.AntiClockwise), ConveyorUtilities.GetHomeOpenLength(130));
+        }
+        finally
+        {
+            File.WriteAllText(path, original);
+        }
     }
 
     [Fact]
