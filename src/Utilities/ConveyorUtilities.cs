@@ -29,13 +29,13 @@ public static class ConveyorUtilities
     public static double GetUserOpenLength(MotorDirection direction, double homeLength)
     {
         var offset = SettingsManager.Instance.GetConveyorHomeOffset(); // mm
-        var openDirection = GetOppositeDirection(SettingsManager.Instance.GetConveyorOpenDirection());
+        var closeDirection = GetOppositeDirection(SettingsManager.Instance.GetConveyorOpenDirection());
 
         // The sign of the input is ignored; only the direction decides whether the length is added
         // to or subtracted from the offset.
         homeLength = Math.Abs(homeLength); // mm
 
-        if (direction == openDirection)
+        if (direction == closeDirection)
             homeLength = -homeLength;
 
         return offset + homeLength;
