@@ -174,7 +174,7 @@ public class ConveyorService
         return TryMoveConveyor(controller, targetPosition);
     }
 
-    private bool AdjustConveyorLength(double distanceInMIllimeters)
+    private bool AdjustConveyorLength(double distanceInMillimeters)
     {
         if (!TryGetMotorController(out var controller))
         {
@@ -182,7 +182,7 @@ public class ConveyorService
             return false;
         }
 
-        if (!TryGetTargetPosition(controller, distanceInMIllimeters, out var targetPosition))
+        if (!TryGetTargetPosition(controller, distanceInMillimeters, out var targetPosition))
         {
             _log.Error("Could not adjust conveyor length. Unknown target position.");
             return false;
@@ -333,10 +333,10 @@ public class ConveyorService
     /// to that motor's units.
     /// </summary>
     private static MotorPosition GetTargetPosition(AppliedMotionControllerBase controller,
-        double openningLength, MotorDirection direction)
+        double homeLength, MotorDirection direction)
     {
         var position = new MotorPosition(controller.GetDistanceConverter());
-        position.SetPositionInmm(openningLength, direction);
+        position.SetPositionInmm(homeLength, direction);
 
         // The current position is read only for the log line, yet a read failure still aborts
         // target creation.
