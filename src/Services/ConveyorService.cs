@@ -341,11 +341,10 @@ public class ConveyorService
         // The current position is read only for the log line, yet a read failure still aborts
         // target creation.
         var currentPosition = controller.GetCurrentPosition();
-        var currentPos = currentPosition.GetUnsignedMillimeters();
-        var targetPos = position.GetUnsignedMillimeters();
         _log.Debug(
             @"Changing conveyor length: From {CurrentPosition} mm in the {CurrentDirection} direction to {TargetPosition} mm in {TargetDirection}.",
-            currentPos, currentPosition.Direction, targetPos, position.Direction);
+            currentPosition.GetUnsignedMillimeters(), currentPosition.Direction, position.GetUnsignedMillimeters(),
+            position.Direction);
 
         return position;
     }
